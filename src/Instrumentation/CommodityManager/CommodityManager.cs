@@ -53,13 +53,13 @@ namespace Torritix.TechHub.Commodity
         {
             DebugEx = new DebugEx(_log);
 
-            Task.Run(async () => {await InitializeCommodityPluginsAsync(_tokenSource.Token);}, _tokenSource.Token);
-
             // create our _notificationSupport object, forwarding our InitializationStateNotification events to 
             // handlers registered with Agent Plugin
             _notificationSupport = new InitializationNotificationSupport(this, _log);
             _notificationSupport.InitializationStateNotification += (s, e) =>
                 InitializationStateNotification.SafeInvoke(s, e);
+
+            Task.Run(async () => {await InitializeCommodityPluginsAsync(_tokenSource.Token);}, _tokenSource.Token);
         }
 
         public AgentPluginInfo GetAgentPluginInfo()
@@ -112,8 +112,8 @@ namespace Torritix.TechHub.Commodity
             using var cts = _tokenSource.LinkToken(cancellationToken);
             var ct = cts.Token;
             var all = LoadAndStartCommodityPlugins(ct);
-            _notificationSupport.SignalInitialization();
             await RegisterCommodityPluginsAsync(all, ct);
+            _notificationSupport.SignalInitialization();
         }
         
         #region ICommodityManager
@@ -200,7 +200,8 @@ namespace Torritix.TechHub.Commodity
                     }
                 }));
 
-            return items.Concat(moreItems.SelectMany(i => i));
+            items.UnionWith(moreItems.SelectMany(i => i));
+            return items;
         }
 
         async ValueTask<bool> ICommodityManager.IsOperationSupportedAsync(ClientAppId clientApp, CommodityInterfaceId interfaceId, ItemId item, string member,
@@ -211,7 +212,7 @@ namespace Torritix.TechHub.Commodity
 
             var support = await GetCommoditySupportAsync(interfaceId, item, member, operation, ct);
 
-            return support != null;
+            return support != null && support != _emptyCommoditySupport;
         }
 
         async Task<object?> ICommodityManager.GetPropertyAsync(ClientAppId clientApp, CommodityInterfaceId interfaceId, ItemId item, string property,
