@@ -120,21 +120,18 @@ namespace Torritix.Client.Framework.Agent
 
         public IEnumerable<IFrameworkPlugin> FindPluginsByType(Type type, PluginResolution resolution)
         {
-            lock (_running)
+            if (resolution != PluginResolution.LoadAndStart)
+                return _running.Where(type.IsInstanceOfType).ToList();
+
+            var started = _onDemand.Where(type.IsInstanceOfType).ToList();
+            foreach (var plugin in started)
             {
-                if (resolution != PluginResolution.LoadAndStart)
-                    return _running.Where(type.IsInstanceOfType).ToList();
-
-                var started = _onDemand.Where(type.IsInstanceOfType).ToList();
-                foreach (var plugin in started)
-                {
-                    ((IAgentPlugin)plugin).OnStartPlugin();
-                    _onDemand.Remove(plugin);
-                    _running.Add(plugin);
-                }
-
-                return started;
+                ((IAgentPlugin)plugin).OnStartPlugin();
+                _onDemand.Remove(plugin);
+                _running.Add(plugin);
             }
+
+            return started;
         }
     }
 }

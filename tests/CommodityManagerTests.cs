@@ -50,6 +50,7 @@ namespace Torritix.TechHub.Commodity.Tests
 
             Assert.True(onDemand.Started);
             Assert.Equal([Battery, Display], (await manager.GetCommodityInterfacesAsync(App, Ct)).OrderBy(i => i.Value));
+            await StartAsync([new MemoryCommodityPlugin("No GUID", null!, Display, new())], []); // loading throws, yet it signals
         }
 
         [Fact]

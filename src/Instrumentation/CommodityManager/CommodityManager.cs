@@ -109,10 +109,17 @@ namespace Torritix.TechHub.Commodity
 
         private async Task InitializeCommodityPluginsAsync(CancellationToken cancellationToken)
         {
-            using var cts = _tokenSource.LinkToken(cancellationToken);
-            var ct = cts.Token;
-            var all = LoadAndStartCommodityPlugins(ct);
-            await RegisterCommodityPluginsAsync(all, ct);
+            try
+            {
+                using var cts = _tokenSource.LinkToken(cancellationToken);
+                var ct = cts.Token;
+                var all = LoadAndStartCommodityPlugins(ct);
+                await RegisterCommodityPluginsAsync(all, ct);
+            }
+            catch (Exception e)
+            {
+                _log.Error($"Error when initializing the commodity plugins: {e}");
+            }
             _notificationSupport.SignalInitialization();
         }
         
