@@ -125,7 +125,7 @@ namespace Torritix.TechHub.Commodity
         
         #region ICommodityManager
 
-        async ValueTask<IEnumerable<CommodityInterfaceId>> ICommodityManager.GetCommodityInterfacesAsync(ClientAppId clientApp, CancellationToken e)
+        async ValueTask<IEnumerable<CommodityInterfaceId>> ICommodityManager.GetCommodityInterfacesAsync(ClientAppId clientApp, CancellationToken cancellationToken)
         {
             return await ValueTask.FromResult(_commodities.Keys);
         }
@@ -291,11 +291,11 @@ namespace Torritix.TechHub.Commodity
 
         private string GetPluginName(ICommoditySupport? p) => (p as IAgentPlugin)?.GetAgentPluginInfo().PluginName ?? string.Empty;
 
-        private void LogLoadedPlugins(string s, IEnumerable<IFrameworkPlugin> frameworkPlugins)
+        private void LogLoadedPlugins(string message, IEnumerable<IFrameworkPlugin> frameworkPlugins)
         {
             foreach (var p in frameworkPlugins.Cast<IAgentPlugin>())
             {
-                _log.Debug($"{s}: " + p.GetAgentPluginInfo().PluginName);
+                _log.Debug($"{message}: " + p.GetAgentPluginInfo().PluginName);
             }
         }
 
