@@ -197,8 +197,7 @@ namespace Torritix.TechHub.Commodity
                     var extensionPluginPerformance = new Performance();
                     try
                     {
-                        var items = await extensionPluginPerformance.MeasureExecutionAsync(async () => await p.GetItemsAsync(interfaceId, ct));
-                        return items;
+                        return await extensionPluginPerformance.MeasureExecutionAsync(async () => await p.GetItemsAsync(interfaceId, ct));
 
                     }
                     finally
@@ -342,7 +341,7 @@ namespace Torritix.TechHub.Commodity
                 var message = $"Error in the {GetPluginName(commoditySupport)} basicPlugin when calling {nameof(ICommoditySupport.GetCommodityInterfacesAsync)}";
                 _log.Error(message);
                 _log.Debug(e, message);
-                return await Task.FromResult(Enumerable.Empty<CommodityInterfaceId>());
+                return Enumerable.Empty<CommodityInterfaceId>();
             }
         }
     }
