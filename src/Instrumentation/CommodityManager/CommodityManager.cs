@@ -300,7 +300,7 @@ namespace Torritix.TechHub.Commodity
 
         internal static List<IFrameworkPlugin> LoadCommodityPlugins(IEnumerable<IFrameworkPlugin> newlyStarted)
         {
-            var loadedPlugins = ((IPluginManagerExposer)AgentInstance.Current).PluginManager.FindPluginsByType(typeof(ICommoditySupport), default(PluginResolution));
+            var loadedPlugins = ((IPluginManagerExposer)AgentInstance.Current).PluginManager.FindPluginsByType(typeof(ICommoditySupport), PluginResolution.FindRunning);
             return GetUniqueCommodityPlugins(newlyStarted.Concat(loadedPlugins)
                 .Cast<IAgentPlugin>()).Cast<IFrameworkPlugin>().ToList();
         }
